@@ -153,7 +153,14 @@ namespace Brivonix.Web
 			ServicePointManager.DefaultConnectionLimit = 4;
             ServicePointManager.MaxServicePointIdleTime = 1000;
             ServicePointManager.DnsRefreshTimeout = 30000;
-            ServicePointManager.EnableDnsRoundRobin = true;
+            try
+            {
+                ServicePointManager.EnableDnsRoundRobin = true;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono leaves this setting out; the round robin is only a preference
+            }
             ServicePointManager.SetTcpKeepAlive(false, 0, 0);
 
             // Due to IIS8 TLS hand shaking issues, TLS 1.0, TLS 1.1 and TLS 1.2 are enabled.
