@@ -318,7 +318,7 @@ namespace FetchRuntime
             int index = 0;
             foreach (Match m in r.Matches(message))
             {
-                if (index > 4)
+                if (index >= data.Length)
                 {
                     return;
                 }
