@@ -603,6 +603,7 @@ namespace Brivonix.Utils
     {
         void ILogger.Add(LogItem item)
         {
+            System.Diagnostics.Debug.WriteLine(item.Message);
         }
     }
 
