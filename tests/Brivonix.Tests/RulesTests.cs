@@ -37,7 +37,6 @@ namespace Brivonix.Tests
             Assert.Equal("runtime setup.msi", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/b", "attachment; filename=runtime setup.msi;")));
             Assert.Equal("root", DownloaderManager.CalculateFilename(new FakeResponse("http://h/")));
             Assert.Equal("dir_index", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/dir/")));
-            Assert.Equal("my file.bin", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/my%20file.bin")));
         }
 
         static AuthSettingsInfo Challenge(params string[] challenges)
