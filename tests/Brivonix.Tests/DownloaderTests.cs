@@ -131,6 +131,58 @@ namespace Brivonix.Tests
         }
 
         [Fact]
+        public void NotModifiedKeepsWhatItDoesNotCarry()
+        {
+            int attempts = 0;
+            using (var server = new TestServer(ctx =>
+            {
+                if (Interlocked.Increment(ref attempts) == 1)
+                    TestServer.SendFile(ctx, Body);
+                else
+                    ctx.Response.StatusCode = 304;
+            }))
+            {
+                var url = server.Url + "runtime.msi";
+                Run(Cached(url));
+                Assert.Equal(HttpStatusCode.NotModified, Run(Cached(url)).ResultCode);
+
+                var entry = CacheDatabase.LoadCacheInfo(dir_.Path).Find(WebRequest.Create(url));
+                Assert.Equal("\"v1\"", entry.Entity);
+                Assert.Equal(new DateTime(2026, 6, 1, 10, 0, 0, DateTimeKind.Utc), entry.LastModified.ToUniversalTime());
+                Assert.Equal(Body.Length, entry.ContentLength);
+            }
+        }
+
+        [Fact]
+        public void VaryKeepsVariantsApart()
+        {
+            using (var server = new TestServer(ctx =>
+            {
+                ctx.Response.Headers["Vary"] = "X-Edition";
+                TestServer.SendFile(ctx, Body);
+            }))
+            {
+                Func<string, Downloader> edition = name =>
+                {
+                    var dl = new Downloader(() =>
+                    {
+                        var req = WebRequest.Create(server.Url + "runtime.msi");
+                        req.Headers["X-Edition"] = name;
+                        return req;
+                    }, DownloaderOptions.UseCache);
+                    dl.SetCacheDir(dir_.Path, "");
+                    return dl;
+                };
+                Run(edition("home"));
+                Run(edition("pro"));
+                Run(edition("home"));
+
+                Assert.Null(server.Requests[1]["If-None-Match"]);
+                Assert.Equal("\"v1\"", server.Requests[2]["If-None-Match"]);
+            }
+        }
+
+        [Fact]
         public void CacheAndCookiesComeBackFromCacheDb()
         {
             using (var server = new TestServer(ctx =>
