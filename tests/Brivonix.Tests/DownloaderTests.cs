@@ -39,11 +39,16 @@ namespace Brivonix.Tests
         /// <summary>
         /// A downloader joined as FetchRuntime's Request joins it.
         /// </summary>
-        Downloader Cached(string url, DownloaderOptions opts = DownloaderOptions.UseCache)
+        Downloader Cached(Func<WebRequest> requester, DownloaderOptions opts = DownloaderOptions.UseCache)
         {
-            var dl = new Downloader(() => WebRequest.Create(url), opts);
+            var dl = new Downloader(requester, opts);
             dl.SetCacheDir(dir_.Path, "");
             return dl;
+        }
+
+        Downloader Cached(string url, DownloaderOptions opts = DownloaderOptions.UseCache)
+        {
+            return Cached(() => WebRequest.Create(url), opts);
         }
 
         static DownloadedArgs Run(Downloader dl)
@@ -162,17 +167,12 @@ namespace Brivonix.Tests
                 TestServer.SendFile(ctx, Body);
             }))
             {
-                Func<string, Downloader> edition = name =>
+                Func<string, Downloader> edition = name => Cached(() =>
                 {
-                    var dl = new Downloader(() =>
-                    {
-                        var req = WebRequest.Create(server.Url + "runtime.msi");
-                        req.Headers["X-Edition"] = name;
-                        return req;
-                    }, DownloaderOptions.UseCache);
-                    dl.SetCacheDir(dir_.Path, "");
-                    return dl;
-                };
+                    var req = WebRequest.Create(server.Url + "runtime.msi");
+                    req.Headers["X-Edition"] = name;
+                    return req;
+                });
                 Run(edition("home"));
                 Run(edition("pro"));
                 Run(edition("home"));
@@ -417,13 +417,12 @@ namespace Brivonix.Tests
                 TestServer.Send(ctx, System.Text.Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + " " + ctx.Request.ContentType + " " + posted));
             }))
             {
-                var dl = new Downloader(() =>
+                var dl = Cached(() =>
                 {
                     var req = WebRequest.Create(server.Url + "api");
                     req.Method = "POST";
                     return req;
                 }, DownloaderOptions.UseCache | DownloaderOptions.StreamOnly);
-                dl.SetCacheDir(dir_.Path, "");
                 dl.SetRequestBodyJSON(new Payload { Name = "x64" });
                 string reply = null;
                 dl.SetStreamHandler(s => reply = new StreamReader(s).ReadToEnd());
