@@ -405,7 +405,7 @@ namespace Brivonix.Web
                 {
                     var contentDisposition = new System.Net.Mime.ContentDisposition(filename);
                     if (!String.IsNullOrEmpty(contentDisposition.FileName))
-                        return contentDisposition.FileName;
+                        return Path.GetFileName(contentDisposition.FileName);
                 }
                 catch (FormatException)
                 {
@@ -448,7 +448,8 @@ namespace Brivonix.Web
                 string directory = Path.GetDirectoryName(path);
                 if (path == directory + Path.DirectorySeparatorChar)
                     unescapedFilename = unescapedFilename.Substring(0, unescapedFilename.Length - 1) + "_index";
-                return unescapedFilename;
+                // GetFileName drops the directory parts that escaped separators decode to.
+                return Path.GetFileName(unescapedFilename);
             }
 		}
 
