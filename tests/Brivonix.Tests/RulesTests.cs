@@ -37,6 +37,8 @@ namespace Brivonix.Tests
             Assert.Equal("runtime setup.msi", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/b", "attachment; filename=runtime setup.msi;")));
             Assert.Equal("root", DownloaderManager.CalculateFilename(new FakeResponse("http://h/")));
             Assert.Equal("dir_index", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/dir/")));
+            Assert.Equal("setup.msi", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/b", "attachment; filename=\"../../setup.msi\"")));
+            Assert.Equal("setup.msi", DownloaderManager.CalculateFilename(new FakeResponse("http://h/a/..%2F..%2Fsetup.msi")));
         }
 
         static AuthSettingsInfo Challenge(params string[] challenges)
