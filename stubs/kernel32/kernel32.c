@@ -16,8 +16,8 @@ BOOL GetDiskFreeSpace(const char *root, DWORD *sectorsPerCluster, DWORD *bytesPe
                       DWORD *freeClusters, DWORD *clusters)
 {
     struct statvfs vfs;
-    /* An empty root means the current folder's volume, as a null root does on Windows. */
-    if (statvfs(root && *root ? root : ".", &vfs) != 0)
+    /* A null root means the current folder's volume; an empty one fails, as on Windows. */
+    if (statvfs(root ? root : ".", &vfs) != 0)
         return 0;
     *sectorsPerCluster = 1;
     *bytesPerSector = (DWORD)vfs.f_frsize;

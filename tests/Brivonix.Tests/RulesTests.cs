@@ -122,6 +122,8 @@ namespace Brivonix.Tests
 
                 Assert.Equal(3 * cluster, fs.DirSpace("."));
                 Assert.Equal(2 * cluster, fs.DirSpace("sub"));
+
+                Assert.Equal(3 * cluster, new FileSystem(Path.GetFileName(dir.Path)).DirSpace(dir.Path));
             }
         }
 

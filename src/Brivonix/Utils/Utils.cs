@@ -269,10 +269,14 @@ namespace Brivonix.Utils
             uint bytesPerSector;
             uint freeClusters;
             uint clusters;
-            Win32API.GetDiskFreeSpace(Path.GetPathRoot(dir), out sectorsPerCluster, out bytesPerSector, out freeClusters, out clusters);
+            if (!Win32API.GetDiskFreeSpace(Path.GetPathRoot(Path.GetFullPath(dir)), out sectorsPerCluster, out bytesPerSector, out freeClusters, out clusters))
+            {
+                sectorsPerCluster = bytesPerSector = 1;
+            }
 
             // Cluster size is read once, for the volume root of dir. Every later FileSpace rounds
-            // to it, even for files on other volumes.
+            // to it, even for files on other volumes; where the volume can't be queried, sizes
+            // are not rounded.
             clusterSize_ = sectorsPerCluster * bytesPerSector;
         }
 
