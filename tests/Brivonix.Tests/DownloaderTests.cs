@@ -371,6 +371,24 @@ namespace Brivonix.Tests
         }
 
         [Fact]
+        public void SlowDownloadIsRetriedWithRange()
+        {
+            using (var release = new ManualResetEventSlim())
+            using (var server = StallingServer(release))
+            {
+                var dl = Cached(server.Url + "runtime.msi");
+                dl.Timeout = 500;
+                dl.SlowDownloadTrigger = 100000;
+
+                var result = Run(dl);
+
+                Assert.Equal(Body, File.ReadAllBytes(result.LocalFile));
+                Assert.Equal("bytes=10000-49999", server.Requests.Last()["Range"]);
+                release.Set();
+            }
+        }
+
+        [Fact]
         public void CancelEndsTheTaskCancelled()
         {
             using (var release = new ManualResetEventSlim())

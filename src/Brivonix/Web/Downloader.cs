@@ -1128,7 +1128,7 @@ namespace Brivonix.Web
             }
             if (dataWatcher_ != null)
             {
-                dataWatcher_.Dispose();
+                dataWatcher_?.Dispose();
                 dataWatcher_ = null;
             }
         }
@@ -1159,7 +1159,7 @@ namespace Brivonix.Web
             copier_ = null;
             if (dataWatcher_ != null)
             {
-                dataWatcher_.Dispose();
+                dataWatcher_?.Dispose();
                 dataWatcher_ = null;
             }
 
@@ -1238,7 +1238,7 @@ namespace Brivonix.Web
             }
             if (dataWatcher_ != null)
             {
-                dataWatcher_.Dispose();
+                dataWatcher_?.Dispose();
                 dataWatcher_ = null;
             }
 
@@ -1262,17 +1262,17 @@ namespace Brivonix.Web
         }
 
         /// <summary>
-        /// Checks the transfer rate over the last timer period; Timeout is in milliseconds and is
-        /// divided into whole seconds. For example, with Timeout 30000 and 300000 bytes since the
-        /// last tick, the rate is 300000 / 30 = 10000 bytes per second; below SlowDownloadTrigger
+        /// Checks the transfer rate over the last timer period; Timeout is in milliseconds. For
+        /// example, with Timeout 30000 and 300000 bytes since the last tick, the rate is
+        /// 300000 * 1000 / 30000 = 10000 bytes per second; below SlowDownloadTrigger
         /// the attempt is aborted and marked for retry.
         /// </summary>
         private void Watcher(object state)
         {
             // Are we getting data fast enough
-            if ((dataSoFar_ - lastWatchedData_) / (Timeout / 1000) < SlowDownloadTrigger)
+            if ((dataSoFar_ - lastWatchedData_) * 1000 / Timeout < SlowDownloadTrigger)
             {
-                dataWatcher_.Dispose();
+                dataWatcher_?.Dispose();
                 dataWatcher_ = null;
                 Log.Add("Web: Retrying " + args_.LocationInfo + " due to slow download");
                 retry_ = true;
@@ -1462,7 +1462,7 @@ namespace Brivonix.Web
                     }
                     if (dataWatcher_ != null)
                     {
-                        dataWatcher_.Dispose();
+                        dataWatcher_?.Dispose();
                     }
                 }
                 disposedValue = true;
