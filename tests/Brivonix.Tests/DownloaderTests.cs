@@ -262,6 +262,10 @@ namespace Brivonix.Tests
                 Assert.Null(result.LocalFile);
                 Assert.False(File.Exists(Path.Combine(dir_.Path, "missing.msi")));
             }
+            using (var server = new TestServer(ctx => ctx.Response.StatusCode = 202))
+            {
+                Assert.Equal(HttpStatusCode.Accepted, Run(Cached(server.Url + "later.msi")).ResultCode);
+            }
         }
 
         [Fact]

@@ -610,6 +610,10 @@ namespace Brivonix.Web
                     }
                 }
                 res.Close();
+                // An unhandled response completes with its result code and no file.
+                var tcsU = new TaskCompletionSource<DownloadedArgs>();
+                tcsU.TrySetResult(args_);
+                return tcsU.Task;
             }
             else if (t.Status == TaskStatus.Faulted)
             {
