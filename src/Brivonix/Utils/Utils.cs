@@ -287,8 +287,7 @@ namespace Brivonix.Utils
         /// <returns>The number of bytes of disk space the file uses</returns>
         public long FileSpace(FileInfo f)
         {
-            // Compressed files use the size on disk and sparse files use GetFileSizeEx; all other
-            // files use Length.
+            // Compressed and sparse files use the size on disk; all other files use Length.
             long bytes = f.Length;
 
             // Some files won't appear in file system as being the size reported by the file info
@@ -299,7 +298,7 @@ namespace Brivonix.Utils
             }
             else if (f.Attributes.HasFlag(FileAttributes.SparseFile))
             {
-                bytes = GetFileSize(f.FullName);
+                bytes = (long)GetCompressedFileSize(f.FullName);
             }
 
             // round up to cluster boundary
@@ -716,7 +715,7 @@ namespace Brivonix.Utils
         public static void Add(string msg)
         {
             // This quick check skips building a log item when no logger is registered.
-            if (loggers_ == null || !loggers_.Any())
+            if (loggers_ == null || loggers_.Count == 0)
                 return;
 
             Add(new StringLogItem(msg));
@@ -728,7 +727,7 @@ namespace Brivonix.Utils
         /// <param name="e">The expection to log.</param>
         public static void Add(Exception e)
         {
-            if (loggers_ == null || !loggers_.Any())
+            if (loggers_ == null || loggers_.Count == 0)
                 return;
 
             Add(new ExceptionLogItem(e));

@@ -246,8 +246,9 @@ namespace Brivonix.Web
                         var relPath = path.Replace(CacheLocation + Path.DirectorySeparatorChar, "");
                         foreach (var kvp in CachedItems)
                         {
-                            removed = kvp.Value.RemoveLocalFile(relPath);
-                            if (removed)
+                            var found = kvp.Value.RemoveLocalFile(relPath);
+                            removed |= found;
+                            if (found)
                             {
                                 if (kvp.Value.Any())
                                 {
