@@ -240,7 +240,7 @@ namespace Brivonix.Utils
                 readRes = src_.BeginRead(buffer_[currentBuffer_], 0, bufferSize_, ReadHandler, asyncResult);
             }
             // The caller should dispose the returned value to release its wait handle.
-            return asyncResult as IAsyncResult; // return AsyncResult so it can be cast and disposed
+            return asyncResult; // return AsyncResult so it can be cast and disposed
         }
 
         /// <summary>

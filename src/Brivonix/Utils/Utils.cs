@@ -638,8 +638,7 @@ namespace Brivonix.Utils
             // If we have a www site, tracelogger is the default logger
             if(!String.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("WEBSITE_SITE_NAME")))
             {
-                var l = new TraceLogger();
-                Log.AddLogger(l);
+                Log.AddLogger(new TraceLogger());
             }
         }
     }
@@ -650,7 +649,7 @@ namespace Brivonix.Utils
     public static class Log
     {
         static List<ILogger> loggers_ = new List<ILogger>();
-        private static DefaultLogAdder dbgLogger_ = new DefaultLogAdder();
+        private static DefaultLogAdder defaultLogAdder_ = new DefaultLogAdder();
 
         /// <summary>
         /// Adds a logger.

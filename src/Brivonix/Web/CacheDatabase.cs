@@ -143,7 +143,7 @@ namespace Brivonix.Web
         public static CacheDatabase LoadCacheInfo(string cacheDir)
         {
             var serializer = new DataContractSerializer(typeof(CacheDatabase));
-            CacheDatabase cacheInfo = null;
+            CacheDatabase db = null;
             var location = Path.Combine(cacheDir, "cache.db");
             try
             {
@@ -151,17 +151,17 @@ namespace Brivonix.Web
                 {
                     using (var reader = XmlDictionaryReader.CreateBinaryReader(stream, XmlDictionaryReaderQuotas.Max))
                     {
-                        cacheInfo = serializer.ReadObject(reader) as CacheDatabase;
-                        cacheInfo.fs_ = new FileSystem(cacheDir);
-                        cacheInfo.cacheLocation_ = location;
+                        db = serializer.ReadObject(reader) as CacheDatabase;
+                        db.fs_ = new FileSystem(cacheDir);
+                        db.cacheLocation_ = location;
                     }
                 }
 
                 //Nominally, cache info elements will never be reported using disk X:\ when the cache
                 //lives on Y:\ - however, since we're not 100% sure of that, perform this fixup step
-                foreach (var item in cacheInfo.CachedItems.Values)
+                foreach (var item in db.CachedItems.Values)
                 {
-                    item.SetupInfo(cacheInfo.CacheLocation, cacheInfo.FlushCacheInfo);
+                    item.SetupInfo(db.CacheLocation, db.FlushCacheInfo);
                 }
             }
             catch(Exception e)
@@ -171,7 +171,7 @@ namespace Brivonix.Web
                 //We may just litter the disk with downloaded data
             }
 
-            return cacheInfo;
+            return db;
         }
 
         public void FlushCacheInfo()
@@ -310,8 +310,6 @@ namespace Brivonix.Web
 
                 FlushCacheInfo();
             }
-
-            return;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Brivonix.Web
                 }
                 var segments = Url.Segments;
                 var size = segments.Count();
-                if (segments.Count() < 2)
+                if (size < 2)
                 {
                     return Url.AbsolutePath;
                 }

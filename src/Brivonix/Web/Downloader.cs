@@ -147,10 +147,10 @@ namespace Brivonix.Web
         {
             // Flags are sticky: an earlier call's options stay set and later calls can only add
             // more. Cache reload is kept only while the local cache is in use.
-            useLocalCache_ = useLocalCache_ ? true : opts.HasFlag(DownloaderOptions.UseCache);
-            streamOnly_ = streamOnly_ ? true : opts.HasFlag(DownloaderOptions.StreamOnly);
-            withLanguage_ = withLanguage_ ? true : opts.HasFlag(DownloaderOptions.SetLanguage);
-            withContentLength_ = withContentLength_ ? true : opts.HasFlag(DownloaderOptions.ContentLengthRequired);
+            useLocalCache_ = useLocalCache_ || opts.HasFlag(DownloaderOptions.UseCache);
+            streamOnly_ = streamOnly_ || opts.HasFlag(DownloaderOptions.StreamOnly);
+            withLanguage_ = withLanguage_ || opts.HasFlag(DownloaderOptions.SetLanguage);
+            withContentLength_ = withContentLength_ || opts.HasFlag(DownloaderOptions.ContentLengthRequired);
             reloadCache_ = useLocalCache_ && (reloadCache_ || opts.HasFlag(DownloaderOptions.CacheReload));
         }
 
@@ -558,8 +558,7 @@ namespace Brivonix.Web
                     }
                     Reset();
                     var tcsTE = new TaskCompletionSource<DownloadedArgs>();
-                    var wexTE = new WebException("Connection timeout", WebExceptionStatus.ConnectFailure);
-                    tcsTE.TrySetException(wexTE);
+                    tcsTE.TrySetException(new WebException("Connection timeout", WebExceptionStatus.ConnectFailure));
                     return tcsTE.Task;
                 }
                 DoResponse(res);

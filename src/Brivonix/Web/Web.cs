@@ -275,7 +275,7 @@ namespace Brivonix.Web
 			if (cache == null)
 				return null;
 
-			return cache.Find(req) as CacheInfo;
+			return cache.Find(req);
 		}
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Brivonix.Web
             if (cache == null)
                 return null;
 
-            CacheInfo cacheInfo = cache.Find(req) as CacheInfo;
+            CacheInfo cacheInfo = cache.Find(req);
             if (cacheInfo == null)
             {
                 cacheInfo = new CacheInfo();
@@ -398,23 +398,23 @@ namespace Brivonix.Web
             // or possibly formatted as unquoted/quoted strings as detailed
             // http://tools.ietf.org/html/rfc1806
             {
-                var filename =  resp.Headers["Content-Disposition"];
+                var disposition = resp.Headers["Content-Disposition"];
                 // Older .net methods unable to handle case where
                 // unquoted names with spaces in them.
                 try
                 {
-                    var contentDisposition = new System.Net.Mime.ContentDisposition(filename);
+                    var contentDisposition = new System.Net.Mime.ContentDisposition(disposition);
                     if (!String.IsNullOrEmpty(contentDisposition.FileName))
                         return Path.GetFileName(contentDisposition.FileName);
                 }
                 catch (FormatException)
                 {
-                    if (filename.StartsWith("attachment", StringComparison.InvariantCulture))
+                    if (disposition.StartsWith("attachment", StringComparison.InvariantCulture))
                     {
                         // Skips "attachment" plus the two characters after it. For example
                         // "attachment; filename=a b.zip;" becomes "filename=a b.zip;" and then "a
                         // b.zip".
-                        string name = filename.Substring(12);
+                        string name = disposition.Substring(12);
                         if (name.StartsWith("filename=", StringComparison.InvariantCulture))
                         {
                             name = name.Substring(9);
