@@ -16,10 +16,9 @@ namespace FetchRuntime
             {
                 var logDir = Path.Combine(Path.GetTempPath(), "corvalo");
                 var logFile = Path.Combine(logDir, "fetchruntime.log");
-                var logDirName = Path.GetDirectoryName(logFile);
-                if (!Directory.Exists(logDirName))
+                if (!Directory.Exists(logDir))
                 {
-                    Directory.CreateDirectory(logDirName);
+                    Directory.CreateDirectory(logDir);
                 }
                 Log.AddLogger(new FileLogger(logFile));
             }

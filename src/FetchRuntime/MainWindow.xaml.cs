@@ -137,7 +137,7 @@ namespace FetchRuntime
             var req = Request.Init();
             req.DownloadStart += new EventHandler<DownloadedArgs>(Download_Start);
             req.Progress += new EventHandler<DataCountEventArgs>(Download_Progress);
-            req.Run().ContinueWith(new Action<System.Threading.Tasks.Task<DownloadedArgs>>(this.RequestComplete));
+            req.Run().ContinueWith(RequestComplete);
         }
 
         void MainWindow_Closed(object sender, EventArgs e)
@@ -174,26 +174,25 @@ namespace FetchRuntime
 
                     Message = GetString("Installing");
 
-                    var prev_log = Path.Combine(Path.GetTempPath(), "corvalo", "msi_runtime_install.log");
+                    var logFile = Path.Combine(Path.GetTempPath(), "corvalo", "msi_runtime_install.log");
 
-                    Log.Add("Running MSI, logging to " + prev_log);
+                    Log.Add("Running MSI, logging to " + logFile);
 
-                    IntPtr prev_nul = IntPtr.Zero;
-                    InstallUILevel prev_level = Msi.MsiSetInternalUI(InstallUILevel.None | InstallUILevel.SourceResOnly, ref prev_nul);
+                    IntPtr ownerWindow = IntPtr.Zero;
+                    InstallUILevel previousLevel = Msi.MsiSetInternalUI(InstallUILevel.None | InstallUILevel.SourceResOnly, ref ownerWindow);
 
-                    Msi.InstallUIHandler MSIUI_old = null;
                     msiUI_ = MSIInstallerUI;
-                    MSIUI_old = Msi.MsiSetExternalUI(msiUI_, UIMessageFilter.ExternalUI, IntPtr.Zero);
-                    Msi.MsiEnableLog(LogMode.Verbose, prev_log, LogAttrs.None);
+                    Msi.InstallUIHandler previousUI = Msi.MsiSetExternalUI(msiUI_, UIMessageFilter.ExternalUI, IntPtr.Zero);
+                    Msi.MsiEnableLog(LogMode.Verbose, logFile, LogAttrs.None);
                     Result = (int)Msi.MsiInstallProduct(t.Result.LocalFile, null);
-                    if (MSIUI_old != null)
+                    if (previousUI != null)
                     {
-                        Msi.MsiSetExternalUI(MSIUI_old, UIMessageFilter.None, IntPtr.Zero);
+                        Msi.MsiSetExternalUI(previousUI, UIMessageFilter.None, IntPtr.Zero);
                         msiUI_ = null;
                     }
-                    Msi.MsiSetInternalUI(prev_level, ref prev_nul);
+                    Msi.MsiSetInternalUI(previousLevel, ref ownerWindow);
 
-                    if (Result == (int)MSIInstaller.Msi.ERROR.SUCCESS)
+                    if (Result == (int)Msi.ERROR.SUCCESS)
                     {
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
@@ -208,8 +207,7 @@ namespace FetchRuntime
                 }
                 else
                 {
-                    var error = new FileNotFoundException();
-                    Description = error.Message;
+                    Description = new FileNotFoundException().Message;
                     ChangeButtonToOK();
                 }
             }
@@ -345,12 +343,10 @@ namespace FetchRuntime
                 case 1:
                     break;
                 case 2:
-                    int increment = data[1];
-                    ProgressVal += increment;
+                    ProgressVal += data[1];
                     break;
                 case 3:
-                    int amount = data[1];
-                    ProgressMax += amount;
+                    ProgressMax += data[1];
                     break;
                 default:
                     break;
